@@ -269,14 +269,14 @@ namespace FendaDex
                         if (s == null) throw new InvalidOperationException(Localization.Translate("badFile"));
                         using (var w = File.Create(tmp)) s.CopyTo(w);
                     }
-                    if (f == HostExe && Sha256(tmp) != "585e97a48db7b9248270959f577ec1b30952c6789b19822d31a73732cde4d881") { File.Delete(tmp); throw new InvalidOperationException(Localization.Translate("badFile")); }
+                    if (f == HostExe && Sha256(tmp) != BuildInfo.HostSha) { File.Delete(tmp); throw new InvalidOperationException(Localization.Translate("badFile")); }
                     total += new FileInfo(tmp).Length;
                     ReplaceFile(tmp, target);
                     Log.Write("写好 " + f + "（" + new FileInfo(target).Length + " 字节）");
                 }
                 string exe = Path.Combine(dir, HostExe);
                 // 新文件换进去之后再验一遍 exe，确认写进去的就是安装包里的那份（第一次校验在覆盖之前）
-                if (Sha256(exe) != "585e97a48db7b9248270959f577ec1b30952c6789b19822d31a73732cde4d881") throw new InvalidOperationException(Localization.Translate("badFile"));
+                if (Sha256(exe) != BuildInfo.HostSha) throw new InvalidOperationException(Localization.Translate("badFile"));
 
                 // 旧快捷方式里记的路径先删掉，下面按这次的语言和位置重建
                 if (old != null)
@@ -302,7 +302,7 @@ namespace FendaDex
 
                 var ini = new Dictionary<string, string>();
                 ini["version"] = "0.4.1";
-                ini["hostSha256"] = "585e97a48db7b9248270959f577ec1b30952c6789b19822d31a73732cde4d881";
+                ini["hostSha256"] = BuildInfo.HostSha;
                 ini["lang"] = Localization.Lang;
                 ini["installedAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 ini["dir"] = dir;
@@ -330,7 +330,7 @@ namespace FendaDex
                     r.SetValue("NoRepair", 1, RegistryValueKind.DWord);
                 }
 
-                Log.Write("装好：" + exe + " sha256 585e97a48db7b9248270959f577ec1b30952c6789b19822d31a73732cde4d881，快捷方式 " + lnk + (desktop ? " / " + lnk2 : "（不建桌面）"));
+                Log.Write("装好：" + exe + " sha256 " + BuildInfo.HostSha + "，快捷方式 " + lnk + (desktop ? " / " + lnk2 : "（不建桌面）"));
                 return true;
             }
             catch (Exception e)
@@ -339,6 +339,24 @@ namespace FendaDex
                 Log.Write("失败：" + e);
                 return false;
             }
+        }
+
+        // 装好后打开华速远程。Install 刚把跑这份 exe 的都关了，这会儿还有同名进程在跑，就是另一份
+        // （华速收银的「远程协助」或以前解压出来的）：不再开新的，other = true
+        public static bool Launch(out bool other)
+        {
+            Process[] ps = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(HostExe));
+            other = ps.Length > 0;
+            foreach (Process p in ps) { if (other) Log.Write("已有华速远程在运行 PID " + p.Id + "，新装的不打开"); p.Dispose(); }
+            if (other) return false;
+            string exe = Path.Combine(Dir, HostExe);
+            try
+            {
+                using (Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = Dir, UseShellExecute = false })) { }
+                Log.Write("打开 " + exe);
+                return true;
+            }
+            catch (Exception e) { Log.Write("打开 " + exe + " 失败：" + e.Message); return false; }
         }
 
         // 各语言和以前的版本用过的快捷方式名

@@ -4,11 +4,6 @@ using System.IO;
 using System.Windows.Forms;
 
 namespace FendaDex {
-    internal static class BuildInfo {
-        public const string Version = "0.4.1";
-        public const string HostSha = "585e97a48db7b9248270959f577ec1b30952c6789b19822d31a73732cde4d881";
-        public const string Built = "2026-11-27 13:39";
-    }
     /// 程序入口：安装 / 卸载两种模式，加一个"截图"内部模式（QA 用）。
     ///
     ///   setup.exe            有自带包 → 安装
