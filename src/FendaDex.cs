@@ -347,7 +347,7 @@ namespace FendaDex
         {
             Process[] ps = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(HostExe));
             other = ps.Length > 0;
-            foreach (Process p in ps) { if (other) Log.Write("已有华速远程在运行 PID " + p.Id + "，新装的不打开"); p.Dispose(); }
+            foreach (Process p in ps) { Log.Write("已有华速远程在运行 PID " + p.Id + "，新装的不打开"); p.Dispose(); }
             if (other) return false;
             string exe = Path.Combine(Dir, HostExe);
             try
