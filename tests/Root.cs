@@ -97,7 +97,6 @@ namespace NordeDex.Tests
             foreach (string k in newKeys) Registry.CurrentUser.DeleteSubKeyTree(k, false);
             if (oldEntry != null)
                 using (var x = Registry.CurrentUser.CreateSubKey(UninstKey)) foreach (var kv in oldEntry) x.SetValue(kv.Key, kv.Value);
-            else Registry.CurrentUser.DeleteSubKeyTree(UninstKey, false);
             using (var x = Registry.CurrentUser.OpenSubKey(RunKey, true))
                 if (x != null) { if (oldRun == null) x.DeleteValue("TorrelorRemote", false); else x.SetValue("TorrelorRemote", oldRun); }
         }
