@@ -250,7 +250,7 @@ namespace FendaDex
             LastError = null;
             try
             {
-                Log.Write("安装 0.4.1 到 " + dir + "（已装：" + (InstalledVersion() ?? "无") + "，语言 " + Localization.Lang + "）");
+                Log.Write("安装 " + BuildInfo.Version + " 到 " + dir + "（已装：" + (InstalledVersion() ?? "无") + "，语言 " + Localization.Lang + "）");
                 Directory.CreateDirectory(dir);
                 var old = ReadIni(dir);
 
@@ -301,7 +301,7 @@ namespace FendaDex
                 }
 
                 var ini = new Dictionary<string, string>();
-                ini["version"] = "0.4.1";
+                ini["version"] = BuildInfo.Version;
                 ini["hostSha256"] = BuildInfo.HostSha;
                 ini["lang"] = Localization.Lang;
                 ini["installedAt"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
@@ -316,7 +316,7 @@ namespace FendaDex
                 {
                     string un = Path.Combine(dir, UninstExe);
                     r.SetValue("DisplayName", Localization.Translate("app") + (Root != null ? " (test)" : ""));
-                    r.SetValue("DisplayVersion", "0.4.1");
+                    r.SetValue("DisplayVersion", BuildInfo.Version);
                     r.SetValue("Publisher", "TORRELOR");
                     r.SetValue("DisplayIcon", ico);
                     r.SetValue("InstallLocation", dir);

@@ -117,7 +117,7 @@ namespace FendaDex {
                 Log.Write("built");
                 f.Shot(Path.Combine(dir, "setup-" + lang + ".png"));
                 new SetupForm("0.4.0").Shot(Path.Combine(dir, "update-" + lang + ".png"));
-                new UninstForm(Inst.Dir, "0.4.1").Shot(Path.Combine(dir, "uninstall-" + lang + ".png"));
+                new UninstForm(Inst.Dir, BuildInfo.Version).Shot(Path.Combine(dir, "uninstall-" + lang + ".png"));
             }
             return 0;
         }
