@@ -93,8 +93,8 @@ namespace FendaDex
 
     internal static class Inst
     {
-        public static readonly string[] Payload = { "TorrelorRemoteHost.exe", "server.txt", "suofi.txt", "TorrelorRemote.ico", "TorrelorRemoteUninstall.exe" };
-        public static readonly string[] ProgramFiles = { "TorrelorRemoteHost.exe", "server.txt", "suofi.txt", "TorrelorRemote.ico", "TorrelorRemoteUninstall.exe", "install.ini" };
+        public static readonly string[] Payload = { HostExe, "server.txt", "suofi.txt", IconFile, UninstExe };
+        public static readonly string[] ProgramFiles = { HostExe, "server.txt", "suofi.txt", IconFile, UninstExe, IniFile };
         public const string HostExe = "TorrelorRemoteHost.exe";
         public const string UninstExe = "TorrelorRemoteUninstall.exe";
         public const string IconFile = "TorrelorRemote.ico";

@@ -81,7 +81,7 @@ namespace FendaDex {
 
                 string dir = Opt.Get("dir");
                 var ini = dir == null ? null : Inst.ReadIni(dir);
-                if (dir == null || (ini == null && !File.Exists(Path.Combine(dir, "TorrelorRemoteHost.exe")))) {
+                if (dir == null || (ini == null && !File.Exists(Path.Combine(dir, Inst.HostExe)))) {
                     Log.Write("卸载：没找到安装 " + dir);
                     if (!Opt.Silent)
                         MessageBox.Show(Localization.Translate("notInstalled"), Localization.Translate("app"),
