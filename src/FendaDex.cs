@@ -55,7 +55,7 @@ namespace FendaDex
             string c = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName.ToLowerInvariant();
             Lang = c == "zh" ? "zh" : (c == "es" || c == "ca" || c == "eu" || c == "gl") ? "es" : "en";
         }
-        static readonly Dictionary<string, string[]> T0 = new Dictionary<string, string[]> {
+        static readonly Dictionary<string, string[]> Texts = new Dictionary<string, string[]> {
             { "app", new[] { "华速远程", "torrelor-remote", "torrelor-remote" } },
             { "setupTitle", new[] { "安装华速远程", "Instalar torrelor-remote", "Install torrelor-remote" } },
             { "sub", new[] { "版本 {0} · Windows 10 / 11", "Versión {0} · Windows 10 / 11", "Version {0} · Windows 10 / 11" } },
@@ -87,7 +87,7 @@ namespace FendaDex
             { "uninstFail", new[] { "卸载没完成：{0}", "No se pudo desinstalar: {0}", "Uninstall failed: {0}" } },
             { "notInstalled", new[] { "没找到装好的华速远程。", "No se ha encontrado torrelor-remote instalado.", "torrelor-remote is not installed." } }
         };
-        public static string Translate(string k) { string[] v; return T0.TryGetValue(k, out v) ? v[Lang == "zh" ? 0 : (Lang == "es" ? 1 : 2)] : k; }
+        public static string Translate(string k) { string[] v; return Texts.TryGetValue(k, out v) ? v[Lang == "zh" ? 0 : (Lang == "es" ? 1 : 2)] : k; }
         public static Font UiFont(float size, FontStyle st) { return new Font(Lang == "zh" ? "Microsoft YaHei UI" : "Segoe UI", size, st); }
     }
 

@@ -44,16 +44,16 @@ namespace FendaDex {
             Status.ForeColor = Color.FromArgb(70, 80, 95);
             bool d = desk.Checked;
             var th = new Thread(() => {
-                bool okk = Inst.Install(d, s => Ui(() => { Status.Text = s; }));
+                bool done = Inst.Install(d, s => Ui(() => { Status.Text = s; }));
                 bool other = false, launched = false;
-                if (okk && !Opt.Has("nolaunch")) {
+                if (done && !Opt.Has("nolaunch")) {
                     Ui(() => { Status.Text = Localization.Translate("done"); });   // 已装好，马上就开，别让人干等
                     launched = Inst.Launch(out other);
                 }
                 Ui(() => {
                     busy = false;
                     Busy(false);
-                    if (!okk) {
+                    if (!done) {
                         Status.ForeColor = Color.FromArgb(200, 30, 30);
                         Status.Text = string.Format(Localization.Translate("fail"), Inst.LastError);
                         ok.Text = Localization.Translate("retry"); ok.Enabled = cancel.Enabled = desk.Enabled = true;

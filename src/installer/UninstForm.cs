@@ -35,11 +35,11 @@ namespace FendaDex {
             Busy(true);
             Status.Text = Localization.Translate("uninstalling");
             var th = new Thread(() => {
-                bool okk = Inst.Uninstall(dir, p);
+                bool done = Inst.Uninstall(dir, p);
                 Ui(() => {
                     busy = false;
                     Busy(false);
-                    if (!okk) {
+                    if (!done) {
                         Status.ForeColor = Color.FromArgb(200, 30, 30);
                         Status.Text = string.Format(Localization.Translate("uninstFail"), Inst.LastError);
                         keep.Enabled = purge.Enabled = cancel.Enabled = true;
