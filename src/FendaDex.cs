@@ -172,7 +172,7 @@ namespace FendaDex
         [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
         static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
         [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-        static extern bool QueryFullProcessImageName(IntPtr h, int flags, System.Text.StringBuilder sb, ref int size);
+        static extern bool QueryFullProcessImageName(IntPtr h, int flags, StringBuilder sb, ref int size);
         [System.Runtime.InteropServices.DllImport("kernel32.dll")]
         static extern bool CloseHandle(IntPtr h);
 
@@ -182,7 +182,7 @@ namespace FendaDex
             if (h == IntPtr.Zero) return null;
             try
             {
-                var sb = new System.Text.StringBuilder(1024);
+                var sb = new StringBuilder(1024);
                 int n = sb.Capacity;
                 return QueryFullProcessImageName(h, 0, sb, ref n) ? sb.ToString(0, n) : null;
             }

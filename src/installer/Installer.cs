@@ -8,7 +8,7 @@ namespace FendaDex {
     ///
     ///   setup.exe            有自带包 → 安装
     ///   setup.exe /uninstall 卸载（没有自带包时也走卸载）
-    ///   setup.exe /shot <dir>   截图检查用：画三种语言的窗口存成 png
+    ///   setup.exe /shot=<dir>   截图检查用：画三种语言的窗口存成 png
     internal static class Program {
         [STAThread]
         static int Main(string[] args) {
